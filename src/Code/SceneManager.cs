@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 
-using Neurotec.Geometry;
 using Neurotec.Images;
 using Neurotec.Surveillance;
 
@@ -261,10 +260,9 @@ namespace Neurotec.Samples.Code
 		{
 			if (si == null) throw new ArgumentNullException("si");
 
-			// This looks the scene up by Index, whereas OnSubjectAppeared uses SourceIndex.
-			if (si.Index < Items.Count)
+			if (si.SourceIndex < Items.Count)
 			{
-				SceneInfo sceneInfo = Items[si.Index];
+				SceneInfo sceneInfo = Items[si.SourceIndex];
 				sceneInfo.Subjects.Remove(si.UniqueId);
 			}
 		}
