@@ -15,6 +15,12 @@ namespace Tests
 			{
 				OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, bounds.X + bounds.Width / 2, bounds.Y + bounds.Height / 2, 0));
 			}
+
+			public void Press(Keys key)
+			{
+				Message msg = new Message();
+				Assert.True(ProcessCmdKey(ref msg, key));
+			}
 		}
 
 		[Fact]
@@ -41,6 +47,62 @@ namespace Tests
 				Assert.Same(a1, tree.Selected);
 				Assert.Equal(1, changed);
 			}
+		}
+
+		[Fact]
+		public void RightAndLeftExpandWalkAndCollapse()
+		{
+			TestTree tree = new TestTree();
+			SimpleTreeNode a1 = new SimpleTreeNode("A1");
+			SimpleTreeNode a = new SimpleTreeNode("A", new[] { a1, new SimpleTreeNode("A2") });
+			tree.Nodes.Add(a);
+			tree.Selected = a;
+
+			tree.Press(Keys.Right);
+			Assert.True(a.IsExpanded);
+			Assert.Same(a, tree.Selected);
+			tree.Press(Keys.Right);
+			Assert.Same(a1, tree.Selected);
+			tree.Press(Keys.Left);
+			Assert.Same(a, tree.Selected);
+			Assert.True(a.IsExpanded);
+			tree.Press(Keys.Left);
+			Assert.False(a.IsExpanded);
+			Assert.Same(a, tree.Selected);
+		}
+
+		[Fact]
+		public void UpAndDownWalkDrawnRows()
+		{
+			// A (expanded: A1, A2 (expanded: A2a)), B
+			TestTree tree = new TestTree();
+			SimpleTreeNode a1 = new SimpleTreeNode("A1");
+			SimpleTreeNode a2a = new SimpleTreeNode("A2a");
+			SimpleTreeNode a2 = new SimpleTreeNode("A2", new[] { a2a }) { IsExpanded = true };
+			SimpleTreeNode a = new SimpleTreeNode("A", new[] { a1, a2 }) { IsExpanded = true };
+			SimpleTreeNode b = new SimpleTreeNode("B");
+			tree.Nodes.Add(a);
+			tree.Nodes.Add(b);
+
+			SimpleTreeNode[] rows = { a, a1, a2, a2a, b };
+			tree.Selected = a;
+			for (int i = 1; i < rows.Length; i++)
+			{
+				tree.Press(Keys.Down);
+				Assert.Same(rows[i], tree.Selected);
+			}
+			for (int i = rows.Length - 2; i >= 0; i--)
+			{
+				tree.Press(Keys.Up);
+				Assert.Same(rows[i], tree.Selected);
+			}
+			tree.Press(Keys.Up);
+			Assert.Same(a, tree.Selected);
+
+			tree.Nodes.Remove(b);
+			tree.Selected = a2a;
+			tree.Press(Keys.Down);
+			Assert.Same(a2a, tree.Selected);
 		}
 
 		[Fact]

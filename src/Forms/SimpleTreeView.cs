@@ -316,7 +316,9 @@ namespace Neurotec.Samples.Forms
 		{
 			if (Selected != null)
 			{
-				Selected = GetNext(Selected, Selected.Parent != null ? Selected.Parent.Nodes : Nodes, true);
+				// GetNext returns null below the last visible node, so Down at the bottom keeps the
+				// selection.
+				Selected = GetNext(Selected, Selected.Parent != null ? Selected.Parent.Nodes : Nodes, true) ?? Selected;
 			}
 		}
 
@@ -326,9 +328,18 @@ namespace Neurotec.Samples.Forms
 			if (index != -1)
 			{
 				// The first child moves up to its parent. The first root node stays put. Otherwise
-				// this moves to the previous sibling itself, not into that sibling's expanded
-				// children.
-				return index != 0 ? nodes[index - 1] : target.Parent ?? target;
+				// this moves to the row drawn just above: the last visible descendant of the
+				// previous sibling, or that sibling itself when it is collapsed.
+				if (index == 0)
+				{
+					return target.Parent ?? target;
+				}
+				SimpleTreeNode previous = nodes[index - 1];
+				while (previous.IsExpanded && previous.HasChildren)
+				{
+					previous = previous.Nodes.Last();
+				}
+				return previous;
 			}
 			return target;
 		}
@@ -355,9 +366,8 @@ namespace Neurotec.Samples.Forms
 			SimpleTreeNode parent = target.Parent;
 			if (parent == null)
 			{
-				// The last visible node of the whole tree returns itself, so Down at the bottom
-				// keeps the selection.
-				return target;
+				// Nothing is drawn below the last visible node of the whole tree.
+				return null;
 			}
 			return GetNext(parent, parent.Parent != null ? parent.Parent.Nodes : Nodes, false);
 		}
