@@ -42,6 +42,7 @@ namespace Tests
 				tree.ClickAt(a.PlusBounds);
 				Assert.True(a.IsExpanded);
 				tree.Refresh();
+				Assert.Equal(a1.Bounds.Right, tree.AutoScrollMinSize.Width);
 
 				tree.ClickAt(a1.Bounds);
 				Assert.Same(a1, tree.Selected);

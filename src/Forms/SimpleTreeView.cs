@@ -178,22 +178,22 @@ namespace Neurotec.Samples.Forms
 		{
 			if (Selected != null)
 			{
-				if ((keyData & Keys.Right) == Keys.Right)
+				if ((keyData & Keys.KeyCode) == Keys.Right)
 				{
 					OnRight();
 					return true;
 				}
-				if ((keyData & Keys.Left) == Keys.Left)
+				if ((keyData & Keys.KeyCode) == Keys.Left)
 				{
 					OnLeft();
 					return true;
 				}
-				if ((keyData & Keys.Up) == Keys.Up)
+				if ((keyData & Keys.KeyCode) == Keys.Up)
 				{
 					OnUp();
 					return true;
 				}
-				if ((keyData & Keys.Down) == Keys.Down)
+				if ((keyData & Keys.KeyCode) == Keys.Down)
 				{
 					OnDown();
 					return true;
@@ -387,9 +387,9 @@ namespace Neurotec.Samples.Forms
 		}
 
 		/// <summary>
-		/// Stacks rows top to bottom and returns the furthest right and bottom edge of the last
-		/// row. For example, a text height of 15 gives expanderSize 15. A level 2 node then starts
-		/// at x = 15 + 6 + 10 = 31. A previous bottom of 40 places the row at y = 43.
+		/// Stacks rows top to bottom and returns the furthest right edge of all rows and the bottom
+		/// edge of the last row. For example, a text height of 15 gives expanderSize 15. A level 2
+		/// node then starts at x = 15 + 6 + 10 = 31. A previous bottom of 40 places the row at y = 43.
 		/// </summary>
 		private Size MeasureNodes(Graphics g, IEnumerable<PaintNode> nodes)
 		{
@@ -442,7 +442,7 @@ namespace Neurotec.Samples.Forms
 				{
 					node.PlusBounds = Rectangle.Empty;
 				}
-				max = new Size(x + width, y + height);
+				max = new Size(Math.Max(max.Width, x + width), y + height);
 			}
 
 			return max;
@@ -469,11 +469,12 @@ namespace Neurotec.Samples.Forms
 		}
 
 		/// <summary>
-		/// Clears Bounds for the whole subtree, including collapsed branches.
+		/// Clears Bounds and text measurements for the whole subtree, including collapsed branches.
 		/// </summary>
 		private void ResetNodeBounds(SimpleTreeNode node)
 		{
 			node.Bounds = Rectangle.Empty;
+			node.textMeasurement = SizeF.Empty;
 			foreach (SimpleTreeNode innerNode in node.Nodes)
 			{
 				ResetNodeBounds(innerNode);
@@ -521,8 +522,8 @@ namespace Neurotec.Samples.Forms
 					}
 
 					using (SolidBrush textBrush = new SolidBrush(isSelected ? Color.White : node.ForeColor))
+					using (StringFormat strFmt = new StringFormat())
 					{
-						StringFormat strFmt = new StringFormat();
 						strFmt.LineAlignment = StringAlignment.Center;
 
 						g.DrawString(node.Text, node.Font ?? f, textBrush, node.Bounds.X, node.Bounds.Y);
