@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using System.Windows.Forms.VisualStyles;
 
 namespace Neurotec.Samples.Forms
 {
@@ -212,7 +211,7 @@ namespace Neurotec.Samples.Forms
 			Invalidate();
 		}
 
-		private void ExpandNode(SimpleTreeNode node)
+		private void ToggleNode(SimpleTreeNode node)
 		{
 			if (node.HasChildren)
 			{
@@ -225,7 +224,7 @@ namespace Neurotec.Samples.Forms
 		{
 			foreach (SimpleTreeNode node in Nodes)
 			{
-				SimpleTreeNode found = OnMouseDown(node, location);
+				SimpleTreeNode found = SelectTreeItem(node, location);
 				if (found != null)
 					return found;
 			}
@@ -236,11 +235,11 @@ namespace Neurotec.Samples.Forms
 		/// The expander is tested before the row. A hit on the row only checks Y, so a click
 		/// anywhere across the row's height selects it. Empty Bounds (never laid out) never match.
 		/// </summary>
-		private SimpleTreeNode OnMouseDown(SimpleTreeNode node, Point location)
+		private SimpleTreeNode SelectTreeItem(SimpleTreeNode node, Point location)
 		{
 			if (HitTestExpand(node, location))
 			{
-				ExpandNode(node);
+				ToggleNode(node);
 				return node;
 			}
 			Rectangle nodeBounds = node.Bounds;
@@ -255,7 +254,7 @@ namespace Neurotec.Samples.Forms
 			{
 				foreach (SimpleTreeNode innerNode in node.Nodes)
 				{
-					SimpleTreeNode found = OnMouseDown(innerNode, location);
+					SimpleTreeNode found = SelectTreeItem(innerNode, location);
 					if (found != null)
 						return found;
 				}
@@ -403,15 +402,14 @@ namespace Neurotec.Samples.Forms
 				_textSize = g.MeasureString("Ag", this.Font);
 			}
 
-			var baseTextSize = _textSize;
-			expanderSize = (int)baseTextSize.Height;
+			expanderSize = (int)_textSize.Height;
 
 			foreach (PaintNode paint in nodes)
 			{
 				SimpleTreeNode node = paint.node;
 				int level = paint.level;
 
-				SizeF textSize = baseTextSize;
+				SizeF textSize = _textSize;
 				// Per-node measurements are cached. The Text and Font setters clear the cache so
 				// the node is re-measured.
 				if (node.textMeasurement.IsEmpty)
@@ -530,16 +528,16 @@ namespace Neurotec.Samples.Forms
 					}
 				}
 
-				const float plusSize = 3.0f;
+				const float plusMargin = 3.0f;
 
 				if (!node.PlusBounds.IsEmpty)
 				{
 					using (Pen pen = new Pen(Color.Black, 1.0f))
 					{
 						Rectangle plus = node.PlusBounds;
-						float size1 = Math.Min(plus.Width, plus.Height) - plusSize * 2;
-						float x = (plus.Width - size1) / 2;
-						float y = (plus.Height - size1) / 2;
+						float barLength = Math.Min(plus.Width, plus.Height) - plusMargin * 2;
+						float x = (plus.Width - barLength) / 2;
+						float y = (plus.Height - barLength) / 2;
 
 						float yBase = plus.Top + plus.Height / 2.0f;
 						float xBase = plus.X + plus.Width / 2.0f;
@@ -603,7 +601,7 @@ namespace Neurotec.Samples.Forms
 				{
 					_text = value;
 					Bounds = Rectangle.Empty;
-					textMeasurement = Size.Empty;
+					textMeasurement = SizeF.Empty;
 				}
 			}
 		}
@@ -619,7 +617,7 @@ namespace Neurotec.Samples.Forms
 				{
 					_font = value;
 					Bounds = Rectangle.Empty;
-					textMeasurement = Size.Empty;
+					textMeasurement = SizeF.Empty;
 				}
 			}
 		}
