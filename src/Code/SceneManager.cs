@@ -97,7 +97,7 @@ namespace Neurotec.Samples.Code
 		}
 	}
 
-	public class SceneInfoCollection : System.Collections.Generic.List<SceneInfo>
+	public class SceneInfoCollection : List<SceneInfo>
 	{}
 
 	public class SceneManager
@@ -136,7 +136,7 @@ namespace Neurotec.Samples.Code
 
 			for (int i = 0; i < sc.Count; i++)
 			{
-				SceneInfo si = new SceneInfo()
+				SceneInfo sceneInfo = new SceneInfo()
 				{
 					SourceIndex = i,
 					Source = sc[i],
@@ -148,10 +148,10 @@ namespace Neurotec.Samples.Code
 
 				foreach (NSurveillanceZone z in sc[i].Zones)
 				{
-					si.Zones.Add(zd.Get(i, z.Id));
+					sceneInfo.Zones.Add(zd.Get(i, z.Id));
 				}
 
-				Items.Add(si);
+				Items.Add(sceneInfo);
 			}
 
 			view.SetScenes(Items);
@@ -159,8 +159,6 @@ namespace Neurotec.Samples.Code
 
 		public void Clear()
 		{
-
-
 			if (View != null)
 			{
 				for (int i = 0; i < Items.Count; i++)
@@ -195,37 +193,37 @@ namespace Neurotec.Samples.Code
 		/// </summary>
 		public void OnFrameCaptured(int sourceIndex, DateTime timeStamp, NImage image)
 		{
-			SceneInfo si = Items[sourceIndex];
+			SceneInfo sceneInfo = Items[sourceIndex];
 
-			DateTime nt = DateTime.Now.ToUniversalTime();
+			DateTime now = DateTime.Now.ToUniversalTime();
 
-			si.FramesInTime.Enqueue(timeStamp);
-			si.FramesInRealTime.Enqueue(nt);
-			si.LastFrameTime = timeStamp;
+			sceneInfo.FramesInTime.Enqueue(timeStamp);
+			sceneInfo.FramesInRealTime.Enqueue(now);
+			sceneInfo.LastFrameTime = timeStamp;
 
 			// The queue is never empty here, because the frame just enqueued is at most 0 seconds
 			// old and ends the loop.
 			while (true)
 			{
-				TimeSpan ts = timeStamp - si.FramesInTime.Peek();
+				TimeSpan ts = timeStamp - sceneInfo.FramesInTime.Peek();
 
 				if (ts.TotalSeconds <= FpsMeasureTime)
 				{
 					break;
 				}
 
-				si.FramesInTime.Dequeue();
+				sceneInfo.FramesInTime.Dequeue();
 			}
 
 			while (true)
 			{
-				TimeSpan ts = nt - si.FramesInRealTime.Peek();
+				TimeSpan ts = now - sceneInfo.FramesInRealTime.Peek();
 				if (ts.TotalSeconds <= FpsMeasureTime)
 				{
 					break;
 				}
 
-				si.FramesInRealTime.Dequeue();
+				sceneInfo.FramesInRealTime.Dequeue();
 			}
 
 			View.SetImage(sourceIndex, image);
@@ -248,8 +246,8 @@ namespace Neurotec.Samples.Code
 
 		public void OnMotionDetectionStarted(int sourceIndex)
 		{
-			SceneInfo si = Items[sourceIndex];
-			si.IsMotionDetectionStarted = true;
+			SceneInfo sceneInfo = Items[sourceIndex];
+			sceneInfo.IsMotionDetectionStarted = true;
 		}
 
 		#endregion Methods
