@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
 using System.Drawing;
 using System.Globalization;
 using System.Linq;
@@ -233,12 +232,12 @@ namespace Neurotec.Samples.Code
 
 		#region IXmlSerializable implementation
 
-		public System.Xml.Schema.XmlSchema GetSchema()
+		public XmlSchema GetSchema()
 		{
 			return null;
 		}
 
-		public void ReadXml(System.Xml.XmlReader reader)
+		public void ReadXml(XmlReader reader)
 		{
 			// Unknown attributes are ignored and bad values throw. Enum names are case-sensitive,
 			// and Points keep the constructor's default.
@@ -257,7 +256,7 @@ namespace Neurotec.Samples.Code
 			}
 		}
 
-		public void WriteXml(System.Xml.XmlWriter writer)
+		public void WriteXml(XmlWriter writer)
 		{
 			throw new NotSupportedException();
 		}
